@@ -71,15 +71,11 @@ namespace QuavaRix.Tests
             return Path.GetDirectoryName(mod);
         }
 
-        static string SyncState(string modsRoot)
-        {
-            var status = Path.Combine(modsRoot, "QuavaRix", "dordario-status.json");
-            return File.Exists(status) ? JsonTree.Parse(File.ReadAllText(status))["syncState"].AsString() : null;
-        }
-
+        /// <summary>dordario-status.json, or null when nothing was reported.</summary>
         static JsonTree Status(string modsRoot)
         {
-            return JsonTree.Parse(File.ReadAllText(Path.Combine(modsRoot, "QuavaRix", "dordario-status.json")));
+            var status = Path.Combine(modsRoot, "QuavaRix", "dordario-status.json");
+            return File.Exists(status) ? JsonTree.Parse(File.ReadAllText(status)) : null;
         }
 
         static string[] WrittenToMods(string modsRoot)
@@ -108,45 +104,43 @@ namespace QuavaRix.Tests
             {
                 var mods = StartMod(cloud);
                 Plugin.ManifestSync.TriggerOnce();
-                Assert.Equal("not_installed", SyncState(mods));
+                Assert.Equal("not_installed", Status(mods)["syncState"].AsString());
                 Assert.Empty(WrittenToMods(mods));
 
                 Write(mods, "A/ModInfo.xml", "a");
                 Plugin.ManifestSync.TriggerOnce();
-                Assert.Equal("drift", SyncState(mods));
+                Assert.Equal("drift", Status(mods)["syncState"].AsString());
                 Assert.Contains("install disabled in config", Harness.Log);
 
                 Write(mods, "A/data.txt", "local");
                 Write(mods, "B/b.txt", "b");
                 Plugin.ManifestSync.TriggerOnce();
-                Assert.Equal("in_sync", SyncState(mods));
+                Assert.Equal("in_sync", Status(mods)["syncState"].AsString());
                 Assert.Equal("local", File.ReadAllText(Path.Combine(mods, "A", "data.txt")));
+            }
+        }
+
+        static void AssertNotTrusted(TestCloud cloud, string logged)
+        {
+            using (cloud)
+            {
+                var mods = StartMod(cloud, ",\"install\":true");
+                Plugin.ManifestSync.TriggerOnce();
+                Assert.Contains(logged, Harness.Log);
+                Assert.Null(Status(mods));
+                Assert.Empty(WrittenToMods(mods));
             }
         }
 
         [Fact]
         public void RevokedKeyOrUnverifiedSignatureIsNotTrusted()
         {
-            using (var cloud = TestCloud.Start(NewPack(), revokeKey: true))
-            {
-                var mods = StartMod(cloud, ",\"install\":true");
-                Plugin.ManifestSync.TriggerOnce();
-                Assert.Contains("was revoked", Harness.Log);
-                Assert.Null(SyncState(mods));
-                Assert.Empty(WrittenToMods(mods));
-            }
+            AssertNotTrusted(TestCloud.Start(NewPack(), revokeKey: true), "was revoked");
 
             Func<string, byte[], byte[]> changeVersion = (path, body) => path.Contains("/manifest")
                 ? Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(body).Replace("\"version\":\"1.1.0\"", "\"version\":\"6.6.6\""))
                 : body;
-            using (var cloud = TestCloud.Start(NewPack(), tamper: changeVersion))
-            {
-                var mods = StartMod(cloud, ",\"install\":true");
-                Plugin.ManifestSync.TriggerOnce();
-                Assert.Contains("signature did NOT verify for StarterPack v6.6.6", Harness.Log);
-                Assert.Null(SyncState(mods));
-                Assert.Empty(WrittenToMods(mods));
-            }
+            AssertNotTrusted(TestCloud.Start(NewPack(), tamper: changeVersion), "signature did NOT verify for StarterPack v6.6.6");
         }
 
         [Fact]
