@@ -212,8 +212,9 @@ namespace QuavaRix
 
             // ---------- install ----------
             // Move each existing file into backup, then materialize the new
-            // content from cache. If anything fails, reverse the backup
-            // before returning.
+            // content from cache. If anything fails, remove the files that
+            // had no original and reverse the backup before returning.
+            var added = new List<string>();
             try
             {
                 Directory.CreateDirectory(backupDir);
@@ -231,6 +232,7 @@ namespace QuavaRix
                         if (!string.IsNullOrEmpty(backupTargetDir)) Directory.CreateDirectory(backupTargetDir);
                         File.Move(dest, backupTarget);
                     }
+                    else added.Add(dest);
 
                     // Materialize. The cache entry exists for every diffList
                     // entry after staging, so this should always succeed.
@@ -244,6 +246,7 @@ namespace QuavaRix
             catch (Exception e)
             {
                 Log.Error("[DordaRio] Install: move-into-place failed: " + e.Message + ". Attempting rollback from " + backupDir);
+                foreach (string path in added) try { File.Delete(path); } catch { }
                 TryRollback(backupDir, _modsRoot);
                 CleanupDir(stagingDir);
                 RecordFailure(packName + "@" + version);
