@@ -61,6 +61,12 @@ namespace QuavaRix
         /// </summary>
         public string CacheStrategy { get; set; }
 
+        /// <summary>
+        /// The publisher's Ed25519 public key (base64). A manifest is trusted only when the cloud
+        /// names this key; empty trusts none.
+        /// </summary>
+        public string TrustedPublicKey { get; set; }
+
         public static DordaRioConfig Load(string path)
         {
             try
@@ -81,7 +87,8 @@ namespace QuavaRix
                     PinnedVersion = "",
                     DryRun = false,
                     RestartAfterInstallSec = 0,
-                    CacheStrategy = "auto"
+                    CacheStrategy = "auto",
+                    TrustedPublicKey = raw.TryGetValue("trustedPublicKey", out var k) && k != null ? k.Trim() : ""
                 };
 
                 // Raw values arrive as strings, so numbers and booleans are converted here. Zero,

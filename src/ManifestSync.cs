@@ -10,7 +10,8 @@ namespace QuavaRix
 {
     /// <summary>
     /// Periodically fetches, verifies and compares the signed manifest. Nothing in a manifest is
-    /// acted on until its key is known to be unrevoked and its signature verifies.
+    /// acted on until its key is known to be unrevoked, is the configured trusted key, and its
+    /// signature verifies.
     /// </summary>
     public class ManifestSync
     {
@@ -71,7 +72,7 @@ namespace QuavaRix
         /// <summary>
         /// The core sync loop:
         ///   1. GET /api/v1/servers/{slug}/manifest (or /manifest/{version} when pinned)
-        ///   2. GET /api/v1/keys/{keyId} (fetch the public key)
+        ///   2. GET /api/v1/keys/{keyId} (fetch the public key; it must be the trusted one)
         ///   3. Verify the manifest's own ed25519 signature over the
         ///      canonical bytes of the manifest minus its signature field.
         ///   4. Compare against the local Mods/ tree (file existence).
@@ -116,6 +117,15 @@ namespace QuavaRix
             {
                 Log.Warning("[DordaRio] Manifest sync: key '" + keyId + "' was revoked at " + revokedAt + ". " +
                             "Refusing to trust manifest until publisher rotates.");
+                return;
+            }
+
+            // The cloud's copy of the key proves nothing on its own: only the operator's configured
+            // key is trusted.
+            if (publicKeyB64 != _config.TrustedPublicKey)
+            {
+                Log.Error("[DordaRio] Manifest sync: key '" + keyId + "' is not the trustedPublicKey in dordario-config.json. " +
+                          "Refusing to trust manifest.");
                 return;
             }
 

@@ -23,6 +23,8 @@ public class CloudServer : IDisposable
     private readonly string _packDir;
     private readonly Ed25519PrivateKeyParameters _key = new Ed25519PrivateKeyParameters(new SecureRandom());
     private readonly string _keyId;
+    /// <summary>The signing key's public half in base64, the value for trustedPublicKey.</summary>
+    public readonly string PublicKey;
     private readonly string _revokedAt;
     private readonly HttpListener _listener = new HttpListener();
 
@@ -32,6 +34,7 @@ public class CloudServer : IDisposable
         _token = token;
         _packDir = Path.GetFullPath(packDir).TrimEnd(Path.DirectorySeparatorChar);
         _keyId = "standin-" + Hex(_key.GeneratePublicKey().GetEncoded()).Substring(0, 16);
+        PublicKey = Convert.ToBase64String(_key.GeneratePublicKey().GetEncoded());
         _revokedAt = revokeKey ? DateTime.UtcNow.ToString("o") : null;
         _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
     }
@@ -47,7 +50,8 @@ public class CloudServer : IDisposable
         var server = new CloudServer(int.Parse(args[0]), args[1], args[2], args[3], args.Contains("--revoke-key"));
         server.Start();
         Console.WriteLine("Cloud stand-in on http://127.0.0.1:" + args[0] + " for slug " + args[1] + ", pack " + server._packDir +
-                          ", key " + server._keyId + (server._revokedAt != null ? " (revoked)" : ""));
+                          ", key " + server._keyId + (server._revokedAt != null ? " (revoked)" : "") +
+                          ", trustedPublicKey " + server.PublicKey);
         Thread.Sleep(Timeout.Infinite);
     }
 
@@ -112,7 +116,7 @@ public class CloudServer : IDisposable
         {
             Respond(ctx, 200, CanonicalJson.Encode(JsonTree.Object(new Dictionary<string, JsonTree>
             {
-                { "publicKey", JsonTree.String(Convert.ToBase64String(_key.GeneratePublicKey().GetEncoded())) },
+                { "publicKey", JsonTree.String(PublicKey) },
                 { "revokedAt", _revokedAt == null ? JsonTree.Null() : JsonTree.String(_revokedAt) },
             })));
         }

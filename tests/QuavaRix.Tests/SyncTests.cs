@@ -62,10 +62,11 @@ namespace QuavaRix.Tests
             File.WriteAllText(path, text);
         }
 
-        /// <summary>Loads the mod with a config pointing at cloud; returns the Mods root. Syncs run only by TriggerOnce.</summary>
-        static string StartMod(TestCloud cloud, string settings = "", string token = "tok")
+        /// <summary>Loads the mod with a config pointing at cloud and trusting its key; returns the Mods root. Syncs run only by TriggerOnce.</summary>
+        static string StartMod(TestCloud cloud, string settings = "", string token = "tok", string trustedKey = null)
         {
-            var mod = Harness.NewModFolder("{\"apiUrl\":\"" + cloud.Url + "\",\"slug\":\"srv\",\"token\":\"" + token + "\"" + settings + "}");
+            var mod = Harness.NewModFolder("{\"apiUrl\":\"" + cloud.Url + "\",\"slug\":\"srv\",\"token\":\"" + token +
+                                           "\",\"trustedPublicKey\":\"" + (trustedKey ?? cloud.PublicKey) + "\"" + settings + "}");
             Harness.InitMod(mod);
             Plugin.ManifestSync.Stop();
             return Path.GetDirectoryName(mod);
@@ -120,11 +121,11 @@ namespace QuavaRix.Tests
             }
         }
 
-        static void AssertNotTrusted(TestCloud cloud, string logged)
+        static void AssertNotTrusted(TestCloud cloud, string logged, string trustedKey = null)
         {
             using (cloud)
             {
-                var mods = StartMod(cloud, ",\"install\":true");
+                var mods = StartMod(cloud, ",\"install\":true", trustedKey: trustedKey);
                 Plugin.ManifestSync.TriggerOnce();
                 Assert.Contains(logged, Harness.Log);
                 Assert.Null(Status(mods));
@@ -133,9 +134,11 @@ namespace QuavaRix.Tests
         }
 
         [Fact]
-        public void RevokedKeyOrUnverifiedSignatureIsNotTrusted()
+        public void RevokedOrUntrustedKeyOrUnverifiedSignatureIsNotTrusted()
         {
             AssertNotTrusted(TestCloud.Start(NewPack(), revokeKey: true), "was revoked");
+
+            AssertNotTrusted(TestCloud.Start(NewPack()), "is not the trustedPublicKey", Convert.ToBase64String(new byte[32]));
 
             Func<string, byte[], byte[]> changeVersion = (path, body) => path.Contains("/manifest")
                 ? Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(body).Replace("\"version\":\"1.1.0\"", "\"version\":\"6.6.6\""))
