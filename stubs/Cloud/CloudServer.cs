@@ -33,8 +33,9 @@ public class CloudServer : IDisposable
         _slug = slug;
         _token = token;
         _packDir = Path.GetFullPath(packDir).TrimEnd(Path.DirectorySeparatorChar);
-        _keyId = "standin-" + Hex(_key.GeneratePublicKey().GetEncoded()).Substring(0, 16);
-        PublicKey = Convert.ToBase64String(_key.GeneratePublicKey().GetEncoded());
+        var publicKey = _key.GeneratePublicKey().GetEncoded();
+        _keyId = "standin-" + Hex(publicKey).Substring(0, 16);
+        PublicKey = Convert.ToBase64String(publicKey);
         _revokedAt = revokeKey ? DateTime.UtcNow.ToString("o") : null;
         _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
     }
