@@ -290,7 +290,7 @@ namespace QuavaRix
             req.Method = "GET";
             req.Timeout = 30000;
             req.ReadWriteTimeout = 60000;
-            req.UserAgent = "QuavaRix/0.8.2 (Install)";
+            req.UserAgent = "QuavaRix/" + Plugin.Version + " (Install)";
             req.AllowAutoRedirect = true;
             using (HttpWebResponse response = (HttpWebResponse)req.GetResponse())
             {

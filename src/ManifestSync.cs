@@ -230,7 +230,7 @@ namespace QuavaRix
             // Covers connecting and getting the response. Reading the body is governed by
             // ReadWriteTimeout instead.
             req.Timeout = 15000;
-            req.UserAgent = "QuavaRix/0.8.2 (ManifestSync)";
+            req.UserAgent = "QuavaRix/" + Plugin.Version + " (ManifestSync)";
             req.Accept = "application/json, text/plain";
 
             using (var resp = (HttpWebResponse)req.GetResponse())

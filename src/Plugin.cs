@@ -21,8 +21,7 @@ namespace QuavaRix
     public class Plugin : IModApi
     {
         /// <summary>
-        /// ManifestSync's User-Agent repeats this version as its own literal, so the two change
-        /// together.
+        /// Sent in every User-Agent and heartbeat. ModInfo.xml carries the same version.
         /// </summary>
         public const string Version = "0.8.2";
 
