@@ -96,15 +96,15 @@ namespace QuavaRix
             int idx = Math.Min(state.FailureCount - 1, BACKOFF_SCHEDULE_SEC.Length - 1);
             int nextSec = BACKOFF_SCHEDULE_SEC[idx];
             long nowMs = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
-            state.NextEligibleAtMs = nowMs + (long)nextSec * 1000L;
+            state.NextEligibleAtMs = nowMs + nextSec * 1000L;
             _backoff[key] = state;
             Log.Warning("[DordaRio] Install: " + key + " failed (" + state.FailureCount + "x). Backing off " + nextSec + "s before retry.");
         }
 
         private bool RunInner(JsonTree manifest, string packName, string version, bool dryRun)
         {
-            var filesJt = manifest["files"].AsArray();
-            int count = filesJt.Count;
+            var files = manifest["files"].AsArray();
+            int count = files.Count;
 
             // ---------- diff ----------
             // Compute the per-file delta: any file that is missing locally or
@@ -113,7 +113,7 @@ namespace QuavaRix
             long totalBytes = 0;
             for (int i = 0; i < count; i++)
             {
-                JsonTree f = filesJt[i];
+                JsonTree f = files[i];
                 string relPath = NormalizePath(f["path"].AsString());
                 string sha256 = f["sha256"].AsString();
                 long expectedSize = (long)f["size"].AsNumber();
@@ -256,16 +256,14 @@ namespace QuavaRix
             // ---------- record install state ----------
             CleanupDir(stagingDir);
 
-            int manifestFileCount = manifest["files"].AsArray().Count;
-            InstallState.ReportInstallSuccess(packName, version, manifestFileCount);
+            InstallState.ReportInstallSuccess(packName, version, count);
 
             // ---------- cache GC ----------
             // Drop cache entries that the installed manifest no longer references.
             int gcRemoved;
             long gcFreedBytes;
             HashSet<string> keepDigests = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var filesJt2 = manifest["files"].AsArray();
-            for (int i = 0; i < filesJt2.Count; i++) keepDigests.Add(filesJt2[i]["sha256"].AsString());
+            for (int i = 0; i < count; i++) keepDigests.Add(files[i]["sha256"].AsString());
             _cache.GcAgainst(keepDigests, out gcRemoved, out gcFreedBytes);
             if (gcRemoved > 0)
                 Log.Out("[DordaRio] Install: cache GC freed " + gcRemoved + " entries (" + FormatBytes(gcFreedBytes) + ").");
